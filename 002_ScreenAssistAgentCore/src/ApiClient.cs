@@ -85,7 +85,7 @@ public sealed class ApiClient
         return res.IsSuccessStatusCode;
     }
 
-    public async Task<UpdateManifest> CheckUpdateAsync(string currentVersion, CancellationToken ct)
+    public async Task<UpdateManifest?> CheckUpdateAsync(string currentVersion, CancellationToken ct)
     {
         using var res = await SendAuthedAsync(
             () => NewRequest(HttpMethod.Get, "api/agent/update?current=" + Uri.EscapeDataString(currentVersion)), ct);
