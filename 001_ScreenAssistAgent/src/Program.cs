@@ -25,9 +25,9 @@ public static class Program
                 var candidate = manager.PickCandidate(Version);
                 if (candidate is not null && manager.TryBeginLaunch(candidate))
                 {
-                    // Arguments are rejoined with spaces, so an argument that itself contains a
-                    // space reaches the new process split in two.
-                    Process.Start(new ProcessStartInfo(candidate, string.Join(' ', args)) { UseShellExecute = false });
+                    var start = new ProcessStartInfo(candidate) { UseShellExecute = false };
+                    foreach (var arg in args) start.ArgumentList.Add(arg);
+                    Process.Start(start);
                     // Exit code 0 means the handover worked, and this process never starts its own
                     // interface.
                     return 0;
