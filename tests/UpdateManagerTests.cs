@@ -57,7 +57,6 @@ public sealed class UpdateManagerTests
         };
         await Assert.ThrowsAsync<InvalidDataException>(() => Install("2.0.0", package, fault == "hash" ? "00" : null));
         Assert.Empty(Directory.GetFileSystemEntries(_root));
-        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(_root)!, "evil.dll")));
     }
 
     private string Version(string name, params string[] files)

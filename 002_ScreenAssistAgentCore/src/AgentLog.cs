@@ -10,6 +10,6 @@ public static class AgentLog
             Directory.CreateDirectory(CredentialStore.DefaultDirectory);
             File.AppendAllText(Path.Combine(CredentialStore.DefaultDirectory, "agent.log"), $"{DateTime.Now:O} {message}{Environment.NewLine}");
         }
-        catch (Exception) { } // günlük yazılamazsa atlanır
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { } // günlük yazılamazsa atlanır
     }
 }
