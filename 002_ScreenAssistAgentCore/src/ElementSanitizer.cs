@@ -14,7 +14,10 @@ public static class ElementSanitizer
     /// <summary>Boşlukları sadeleştirir; boş, 64 karakterden uzun ya da veri taşıyabilecek (rakam, "@", "://") adda false.</summary>
     public static bool TryClean(string role, string raw, out string cleaned)
     {
-        cleaned = string.Join(' ', raw.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+        cleaned = Fold(raw);
         return cleaned.Length is > 0 and <= 64 && !cleaned.Any(char.IsDigit) && !cleaned.Contains('@') && !cleaned.Contains("://");
     }
+
+    /// <summary>Boşlukları tek boşluğa indirir ve kırpar.</summary>
+    internal static string Fold(string text) => string.Join(' ', text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
 }

@@ -1,3 +1,5 @@
+using ScreenAssist.Application.Helpers;
+
 namespace ScreenAssist.Agent.Core;
 
 /// <summary>Bir öğe adının yanıttaki ifadelerle ne kadar eşleştiğini puanlar.</summary>
@@ -9,7 +11,7 @@ public static class ScreenFinder
     /// </summary>
     public static int Score(IReadOnlyList<IReadOnlyList<string>> terms, string name)
     {
-        var folded = string.Join(' ', name.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+        var folded = ElementSanitizer.Fold(name);
         var best = 0;
         foreach (var phrase in terms)
         {
