@@ -35,7 +35,7 @@ public sealed class ApiClient
     public async Task EnrollAsync(string code, string deviceName, string agentVersion, CancellationToken ct)
     {
         using var req = NewRequest(HttpMethod.Post, "api/devices/enroll", new { code, deviceName, agentVersion });
-        var res = await SendAsync(req, ct);
+        using var res = await SendAsync(req, ct);
         // A 400 here is reported as a bad enrollment code rather than the generic "invalid
         // request" message that EnsureOk would give.
         if (res.StatusCode == HttpStatusCode.BadRequest)

@@ -35,7 +35,7 @@ public sealed class AuthenticodeVerifier : ISignatureVerifier
             pcwszFilePath = path,
         };
         // The file info is copied to unmanaged memory because WinTrustData refers to it by
-        // pointer; finally frees it on every path.
+        // pointer; finally frees it, with its copy of the path, on every path.
         var infoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
         try
         {
@@ -54,7 +54,7 @@ public sealed class AuthenticodeVerifier : ISignatureVerifier
             // Only a zero result counts as trusted; any nonzero status rejects the file.
             return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
         }
-        finally { Marshal.FreeHGlobal(infoPtr); }
+        finally { Marshal.DestroyStructure<WinTrustFileInfo>(infoPtr); Marshal.FreeHGlobal(infoPtr); }
     }
 
     [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
