@@ -16,7 +16,7 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        // Instalción içi sürüm varsa açılışta o sürüme taşın/ardından başlatın
+        // Kurulu daha yeni bir sürüm varsa açılışta ona devredilir
         if (!args.Contains("--no-update"))
         {
             try
