@@ -136,7 +136,7 @@ public sealed class ScreenProfiler : IDisposable
             // Strings shorter than two characters after trimming, and null, are skipped.
             if (t is not { Length: >= 2 }) return;      // tek karakterlik parçalar atlanır
             if (!seen.Add(t)) return;                   // aynı metin tekrar eklenmez
-            // Dedup checks the untrimmed-length string, so two long texts that share their first
+            // Dedup checks the whole string before the 600-character cut, so two long texts that share their first
             // 600 characters both appear.
             lines.Add(t.Length > 600 ? t[..600] : t);   // tek dev metin tüm bütçeyi yemesin
             chars += t.Length > 600 ? 600 : t.Length;
@@ -214,7 +214,7 @@ public sealed class ScreenProfiler : IDisposable
             .Where(f => f.Score >= best - 1)
             .OrderByDescending(f => f.Score)
             .Select(f => f.Hit)
-            // Aynı 8px hücreye düşen isabetler tekrar sayılır.
+            // Aynı 8px hücreye düşen isabetlerden yalnız ilki kalır.
             .DistinctBy(h => (h.X / 8, h.Y / 8))
             .Take(3)
             .ToList();
